@@ -1,0 +1,4 @@
+namespace Prinelix;
+
+public sealed record ResourceFeed(string ContentId, string GeneratedAt,
+    string BaselineName, List<FileEntry> Files);
