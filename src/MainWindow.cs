@@ -45,6 +45,7 @@ public partial class MainWindow : Window
     private Dictionary<string, string> displayedSettings = new Dictionary<string, string>();
     private string completedTitle = "ОПЕРАЦИЯ ЗАВЕРШЕНА";
     private string activePage = "home";
+    private const string ServerAddress = "mtasa://203.0.113.10:22003";
     private static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(215, 60, 96));
 
     private static Brush ColorBrush(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
@@ -464,6 +465,41 @@ public partial class MainWindow : Window
         });
     }
 
+    private async void Play_Click(object s, RoutedEventArgs e)
+    {
+        if (busy || paused) return;
+        if (string.IsNullOrEmpty(prefs.GamePath))
+        {
+            Welcome.Visibility = Visibility.Visible;
+            return;
+        }
+        await Run(async ct =>
+        {
+            var client = await InstallClient(ct);
+            var location = ResourceCache.Resolve(client, prefs.InstallRoot);
+            if (prefs.PreloadResources)
+            {
+                try
+                {
+                    await resourceCache.Ensure(location, progress, ct);
+                    if (prefs.Build == "23324") await resourceCache.Auction(location, ct, progress);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // The server can still send missing resources itself, so the player decides.
+                    if (!await Notice("Ресурсы сервера не подготовлены", ex.Message +
+                        "\n\nМожно войти сейчас: недостающие ресурсы загрузятся в игре.", "cache", true)) return;
+                }
+            }
+            var cleanup = await MtaUpdateCache.BeforeLaunch(ct);
+            if (cleanup.DeferredForRunningGame) throw new IOException(cleanup.Detail);
+            var result = await Engine.Launch(client, prefs.GamePath, ServerAddress, ct, location.Shared ? location.Root : null);
+            Footer.Text = result.Detail;
+            completedTitle = "ИГРА ЗАПУЩЕНА";
+            if (prefs.Build == "23324") StartAuctionWatch(location);
+        });
+    }
+
     private void StartAuctionWatch(CacheLocation location)
     {
         // Only one auction watch runs at a time. Starting a new one cancels and disposes the
@@ -789,7 +825,7 @@ public partial class MainWindow : Window
     }
     private void CopyServer_Click(object s, RoutedEventArgs e)
     {
-        Clipboard.SetText("mtasa://203.0.113.10:22003");
+        Clipboard.SetText(ServerAddress);
         Footer.Text = "Адрес сервера скопирован.";
     }
     private async void Refresh_Click(object s, RoutedEventArgs e) => await LoadNews();

@@ -36,12 +36,17 @@ public sealed class Preferences
 /// установки его в игру): чем выполнен шаг и как далеко.</summary>
 public sealed record TransferProgress(string Title, long Received, long Total, double BytesPerSecond = 0)
 {
+    /// <summary>A note on the step, such as the file or the retry, shown before the counts.</summary>
+    public TransferProgress(string title, string? note, long received, long total, double bytesPerSecond)
+        : this(title, received, total, bytesPerSecond) => Note = note;
+    public string? Note { get; init; }
     /// <summary>
     /// A zero or negative Total gives 0 instead of a division error; values above 100 are clamped,
     /// for example 3 of 2 bytes gives 100.
     /// </summary>
     public double Percent => Total > 0 ? Math.Clamp(100.0 * Received / Total, 0, 100) : 0;
     public string Details =>
+        (string.IsNullOrEmpty(Note) ? "" : Note + "  ·  ") +
         $"{Format(Received)} / {Format(Total)}" + (BytesPerSecond > 0 ? $"  ·  {Format((long)BytesPerSecond)}/с" : "");
     /// <summary>
     /// Below 1 GiB the value shows in MiB: 1,572,864 bytes gives "1.5 МиБ" and 2,147,483,648 bytes

@@ -8,8 +8,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32;
 
 namespace Prinelix;
@@ -17,8 +15,9 @@ namespace Prinelix;
 public sealed record FileEntry(string Path, long Size, string Sha256, string Url);
 /// <summary>
 /// Url and Sha256 are nullable, so a package may carry no archive address or no archive hash.
+/// Title, when given, is shown beside the download progress.
 /// </summary>
-public sealed record ArchiveEntry(string? Url, long Size, string? Sha256);
+public sealed record ArchiveEntry(string? Url, long Size, string? Sha256, string? Title = null);
 public sealed record Package(string ContentId, List<FileEntry> Files, ArchiveEntry Archive)
 {
     /// <summary>

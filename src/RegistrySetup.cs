@@ -29,6 +29,25 @@ public static partial class RegistrySetup
         }
     }
 
+    /// <summary>
+    /// Reads the build recorded in the client's prinelix-package.json stamp. A stamp that is
+    /// missing, over 8 KiB or unreadable throws IOException.
+    /// </summary>
+    public static string ReadClientBuild(string client)
+    {
+        var stamp = Data.Within(client, "prinelix-package.json");
+        if (!File.Exists(stamp) || new FileInfo(stamp).Length > 8192)
+            throw new IOException("Клиент MTA не установлен лаунчером.");
+        try
+        {
+            return Data.Read<ClientStamp>(stamp).Build ?? throw new InvalidDataException();
+        }
+        catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException)
+        {
+            throw new IOException("Не удалось прочитать сборку клиента MTA.", ex);
+        }
+    }
+
     public static (string? Install, string? Gta) Detect() =>
         (Read(RegistryHive.LocalMachine, Version, "Last Install Location"),
          Read(RegistryHive.LocalMachine, Common, "GTA:SA Path"));

@@ -214,6 +214,24 @@ public sealed class ResourceCache(Transport transport, Func<string,CancellationT
         return await ApplyAuction(location,feed,ct,progress);
     }
 
+    // The pause between two auction passes while the game is running.
+    static readonly TimeSpan AuctionInterval=TimeSpan.FromMinutes(1);
+
+    /// <summary>
+    /// Keeps the auction pictures fresh while the game runs: one pass, a status line, and then
+    /// either the end (no game process left) or a pause before the next pass.
+    /// </summary>
+    public async Task WatchAuction(CacheLocation location, Action<string> status, CancellationToken token)
+    {
+        while(true)
+        {
+            var count=await Auction(location,token);
+            status($"Картинки аукциона обновлены. Загружено: {count}.");
+            if(!IsGameRunning())return;
+            await Task.Delay(AuctionInterval,token);
+        }
+    }
+
     internal async Task<int> ApplyAuction(CacheLocation location, ResourceFeed feed, CancellationToken ct, IProgress<TransferProgress>? progress=null)
     {
         Validate(feed,true);
