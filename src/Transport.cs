@@ -10,6 +10,8 @@ public sealed class Transport:IDisposable{
 readonly HttpClient client;readonly string origin,metadataRoot,manifestPrefix,publisherAsset;readonly bool bundledFallback;
 public Transport(string origin="http://203.0.113.10:8090",string? metadataDirectory=null,string manifestPrefix="/launcher/",string publisherAsset="publisher.pem",bool bundledFallback=true){
  this.origin=origin;metadataRoot=metadataDirectory??Path.Combine(Data.Home,"metadata");this.manifestPrefix=manifestPrefix;this.publisherAsset=publisherAsset;this.bundledFallback=bundledFallback;
+ // PRINELIX_ORIGIN, when set, points every transport at another server, such as the stand-in.
+ if(Environment.GetEnvironmentVariable("PRINELIX_ORIGIN") is {Length:>0} setting)this.origin=setting;
  // Decompression is off so Range offsets and byte counts match the bytes on disk. The client
  // timeout is infinite because each call sets its own limit through its cancellation token.
  client=new HttpClient(new SocketsHttpHandler{AutomaticDecompression=System.Net.DecompressionMethods.None,ConnectTimeout=TimeSpan.FromSeconds(20),MaxConnectionsPerServer=2}){Timeout=System.Threading.Timeout.InfiniteTimeSpan};client.DefaultRequestHeaders.UserAgent.ParseAdd("PRINELIX-Launcher/1.0");}
