@@ -47,6 +47,18 @@ public class ClientTests
     }
 
     [Fact]
+    public void ReadClientBuildRefusesMissingOversizedOrBrokenStamp()
+    {
+        var client = TestHome.Folder("stamp");
+        var stamp = Path.Combine(client, "prinelix-package.json");
+        Assert.Throws<IOException>(() => RegistrySetup.ReadClientBuild(client));
+        File.WriteAllText(stamp, "{ broken");
+        Assert.Throws<IOException>(() => RegistrySetup.ReadClientBuild(client));
+        File.WriteAllText(stamp, "{\"build\":\"24149\",\"contentId\":\"" + new string('a', 9000) + "\"}");
+        Assert.Throws<IOException>(() => RegistrySetup.ReadClientBuild(client));
+    }
+
+    [Fact]
     public void GameSettingsSaveWritesOnlyEditedValuesAndKeepsBackup()
     {
         const string old = "<mainconfig>\n  <settings>\n    <nick>Old</nick>\n    <fov>70</fov>\n  </settings>\n</mainconfig>";

@@ -79,7 +79,8 @@ public class DownloadTests
         using var transport = new Transport();
         var package = await transport.Signed<Package>("mta-24149.json", None);
 
-        var client = await new Engine(transport).EnsureClient(root, "24149", package, new ProgressLog(), None, settings);
+        var client = await new Engine(transport).EnsureClient(root, "24149", package, new ProgressLog(), None,
+            ClientConfiguration.SourceForBuild(root, "24149", settings));
 
         Assert.All(Data.RequiredClientFiles, f => Assert.Equal(files[f], File.ReadAllBytes(Path.Combine(client, f))));
         Assert.Equal("24149", RegistrySetup.ReadClientBuild(client));
@@ -108,7 +109,12 @@ public class DownloadTests
         var baseline = TestHome.ServePackage(files, "/cache/files/", $"/cache/archives/resources-{id}.zip") with { ContentId = id };
         TestHome.ServeJson($"/cache/resources-base-{id}.json", baseline);
         TestHome.ServeJson("/cache/resources.json", new ResourceFeed(id, "2026-12-01", $"resources-base-{id}.json", baseline.Files));
-        var location = new CacheLocation(TestHome.Folder("cache"), true);
+        // A client that does not share its cache keeps it in its own folder (the shared one is in the registry).
+        var client = Path.Combine(TestHome.Folder("cache"), "MTA-23324");
+        Directory.CreateDirectory(Path.Combine(client, "MTA", "config"));
+        File.WriteAllText(Path.Combine(client, "MTA", "config", "coreconfig.xml"), "<mainconfig><settings><share_file_cache>0</share_file_cache></settings></mainconfig>");
+        var location = ResourceCache.Resolve(client, TestHome.Folder("clients"));
+        Assert.Equal(new CacheLocation(Path.Combine(client, "mods", "deathmatch"), false), location);
         using var transport = ResourceCache.CreateTransport();
         var cache = new ResourceCache(transport);
 
