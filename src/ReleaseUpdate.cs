@@ -75,11 +75,11 @@ public static void StartApply(){
   File.WriteAllText(probe,"");
   File.Delete(probe);
  }catch(UnauthorizedAccessException){info.Verb="runas";}
- // The hash is marked rejected before launching. Only a confirmed healthy start clears the mark,
- // so a crash mid-swap is not retried forever.
+ // The hash is marked rejected before launching. Only a confirmed healthy start, or a replacer that
+ // never started, clears the mark, so a crash mid-swap is not retried forever.
  File.WriteAllText(Rejected,update.Sha256);
  using var replacer=Process.Start(info)??throw new IOException("Не удалось запустить установку обновления.");
- }catch{DiscardPending();throw;}
+ }catch{DiscardPending();if(File.Exists(Rejected)&&File.ReadAllText(Rejected)==update.Sha256)File.Delete(Rejected);throw;}
 }
 public static async Task Apply(string target,int parentId){
  try{var update=VerifiedPending();if(!IsNewer(update.Version))throw new InvalidDataException("Обновление уже установлено.");await InstallRelease(update,DownloadPath(update),target,parentId);}
