@@ -18,7 +18,8 @@ static class TestHome
     internal static void Init()
     {
         Directory.CreateDirectory(Served);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home"));
+        // The folder must exist, or the launcher's per-user folder falls back to a relative path.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
         // Every Transport of the run goes to the stand-in on loopback, never to the fixed origins.
         server = new DownloadServer(Served);
         Environment.SetEnvironmentVariable("PRINELIX_ORIGIN", server.Origin);
