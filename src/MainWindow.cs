@@ -27,7 +27,6 @@ public partial class MainWindow : Window
     private bool busy;
     private bool paused;
     private bool settingsReady;
-    private const bool previewMode = false;
     private string? displayedWindowMode;
     private string? displayedAnisotropy;
     private string? displayedFieldOfView;
@@ -63,7 +62,7 @@ public partial class MainWindow : Window
         // This is set only after IsChecked is assigned, so the Checked event fired during start-up
         // does not write preferences back.
         settingsReady = true;
-        var client = RegistrySetup.Detect();
+        var detected = RegistrySetup.Detect();
         if (string.IsNullOrWhiteSpace(prefs.ClientSettingsSource))
         {
             prefs.ClientSettingsSource = RegistrySetup.SettingsSource(prefs.InstallRoot) ?? "";
@@ -73,11 +72,11 @@ public partial class MainWindow : Window
         {
             // A detected GTA folder is adopted only if no path is set and it passes the basic file
             // check. File-system errors during detection are ignored.
-            if (string.IsNullOrWhiteSpace(prefs.GamePath) && client.Item2 is { } found && Engine.BasicCheck(found).Count == 0)
+            if (string.IsNullOrWhiteSpace(prefs.GamePath) && detected.Gta is { } found && Engine.BasicCheck(found).Count == 0)
                 prefs.GamePath = found;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
-        ClientStatus.Text = client.Item1 == null ? "MTA не установлен." : "MTA установлен.";
+        ClientStatus.Text = detected.Install == null ? "MTA не установлен." : "MTA установлен.";
         Backdrop.Source = LocalImage("media/b8c9dc4df7b4261a.jpg");
         WelcomeImage.Source = Backdrop.Source;
         VersionLabel.Text = $"LAUNCHER {Updater.Current.Major}.{Updater.Current.Minor}.{Updater.Current.Build}";
@@ -160,7 +159,7 @@ public partial class MainWindow : Window
         foreach (var button in new[] { PlayButton, CheckButton, RepairButton, ChooseButton, InstallButton, CacheButton, BuildOld, BuildNew })
             button.IsEnabled = !busy && !paused;
         PreloadToggle.IsEnabled = !busy && !paused;
-        var tunnelEnabled = InstallTunnelButton.IsEnabled = OpenTunnelButton.IsEnabled = TunnelFolderButton.IsEnabled = !busy && !paused;
+        InstallTunnelButton.IsEnabled = OpenTunnelButton.IsEnabled = TunnelFolderButton.IsEnabled = !busy && !paused;
         foreach (var control in new Control[] { SaveGameSettingsButton, ReloadGameSettingsButton,
             ImportGameSettingsButton, NickBox, WindowModeBox, AnisotropyBox, ResolutionBox, FieldOfViewBox })
             control.IsEnabled = !busy && !paused;
@@ -309,7 +308,6 @@ public partial class MainWindow : Window
         catch (Exception)
         {
             Footer.Text = "Работаем с локальными данными. Подключение можно повторить позже.";
-            return;
         }
     }
 
@@ -881,7 +879,7 @@ public partial class MainWindow : Window
             ResizeCards();
         }
         catch (OperationCanceledException) { }
-        catch { NewsList.ToolTip = "Не удалось обновить новости. Попробуйте позже."; return; }
+        catch { NewsList.ToolTip = "Не удалось обновить новости. Попробуйте позже."; }
     }
 
     private void Cards_SizeChanged(object s, SizeChangedEventArgs e)
