@@ -8,13 +8,13 @@ namespace Prinelix;
 /// </summary>
 public sealed class Transport:IDisposable{
 readonly HttpClient client;readonly string origin,metadataRoot,manifestPrefix,publisherAsset;readonly bool bundledFallback;
-public Transport(string origin="http://203.0.113.10:8090",string? metadataDirectory=null,string manifestPrefix="/launcher/",string publisherAsset="publisher.pem",bool bundledFallback=true){
+public Transport(string origin=Data.Origin,string? metadataDirectory=null,string manifestPrefix="/launcher/",string publisherAsset="publisher.pem",bool bundledFallback=true){
  this.origin=origin;metadataRoot=metadataDirectory??Path.Combine(Data.Home,"metadata");this.manifestPrefix=manifestPrefix;this.publisherAsset=publisherAsset;this.bundledFallback=bundledFallback;
  // PRINELIX_ORIGIN, when set, points every transport at another server, such as the stand-in.
  if(Environment.GetEnvironmentVariable("PRINELIX_ORIGIN") is {Length:>0} setting)this.origin=setting;
  // Decompression is off so Range offsets and byte counts match the bytes on disk. The client
  // timeout is infinite because each call sets its own limit through its cancellation token.
- client=new HttpClient(new SocketsHttpHandler{AutomaticDecompression=System.Net.DecompressionMethods.None,ConnectTimeout=TimeSpan.FromSeconds(20),MaxConnectionsPerServer=2}){Timeout=System.Threading.Timeout.InfiniteTimeSpan};client.DefaultRequestHeaders.UserAgent.ParseAdd("PRINELIX-Launcher/1.0");}
+ client=new HttpClient(new SocketsHttpHandler{AutomaticDecompression=System.Net.DecompressionMethods.None,ConnectTimeout=TimeSpan.FromSeconds(20),MaxConnectionsPerServer=2}){Timeout=System.Threading.Timeout.InfiniteTimeSpan};client.DefaultRequestHeaders.UserAgent.ParseAdd(Data.UserAgent);}
 /// <summary>
 /// Only origin-relative paths are accepted. A leading "//" or a backslash could move the authority,
 /// so the built URI must still resolve to the same origin.
@@ -51,7 +51,7 @@ public async Task Download(ArchiveEntry file,string destination,IProgress<Transf
  // only the resumed tail.
  if(resume>0&&resume<file.Size){using var part=new FileStream(destination,FileMode.Open,FileAccess.Read,FileShare.ReadWrite,1<<20);byte[]b=new byte[1<<20];int read;while((read=await part.ReadAsync(b,ct))>0)hash.AppendData(b.AsSpan(0,read));}
  // A file already at full size is accepted only if its hash matches. The attempt makes no request.
- if(resume==file.Size){var completedHash=await Data.Hash(destination,ct);if(completedHash!=file.Sha256)throw new InvalidDataException("Файл уже загружен, но не прошёл проверку");return;}
+ if(resume==file.Size){if(await Data.Hash(destination,ct)!=file.Sha256)throw new InvalidDataException("Файл уже загружен, но не прошёл проверку");return;}
  // If the server answers 200 to a Range request, the response would be appended as if it were the
  // tail, so anything other than 206 is rejected.
  using var request=new HttpRequestMessage(HttpMethod.Get,Address(file.Url));if(resume>0)request.Headers.Range=new RangeHeaderValue(resume,null);using var reply=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct);if(resume>0&&reply.StatusCode!=System.Net.HttpStatusCode.PartialContent)throw new InvalidDataException("Сервер не подтвердил докачку");reply.EnsureSuccessStatusCode();
@@ -60,13 +60,13 @@ public async Task Download(ArchiveEntry file,string destination,IProgress<Transf
  // Progress is reported at most about every 120 ms, and always once at completion. The rate is
  // bytes since the start, including the resumed part, divided by elapsed seconds.
  while((count=await input.ReadAsync(buffer,ct))>0){output.Write(buffer,0,count);hash.AppendData(buffer.AsSpan(0,count));transferred+=count;if(transferred>file.Size)throw new InvalidDataException("Сервер прислал больше данных, чем указано в подписанном списке");var now=sw.Elapsed;if(now-lastReport>TimeSpan.FromMilliseconds(120)||transferred==file.Size){lastReport=now;progress?.Report(new(title,file.Title,transferred,file.Size,transferred/Math.Max(now.TotalSeconds,.001)));}}
- if(transferred!=file.Size||Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant()!=file.Sha256)throw new InvalidDataException("Файл не прошёл проверку SHA-256",null);
+ if(transferred!=file.Size||Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant()!=file.Sha256)throw new InvalidDataException("Файл не прошёл проверку SHA-256");
  return;
  }catch(Exception exception) when(attempt<attempts && IsTransient(exception,ct)){progress?.Report(new(title,$"повтор {attempt+1} из {attempts}",resume,file.Size,0));await Task.Delay(TimeSpan.FromSeconds(attempt*2),ct);}
  }
  // Cancellation by the caller is never retried. An OperationCanceledException whose token is None
  // is treated as transient and retried.
- static bool IsTransient(Exception exception,CancellationToken ct)=>!ct.IsCancellationRequested&&(exception is not OperationCanceledException tcs||tcs.CancellationToken==CancellationToken.None);}
+ static bool IsTransient(Exception exception,CancellationToken ct)=>!ct.IsCancellationRequested&&(exception is not OperationCanceledException canceled||canceled.CancellationToken==CancellationToken.None);}
 public async Task<List<NewsItem>> News(CancellationToken ct){try{return System.Text.Json.JsonSerializer.Deserialize<List<NewsItem>>(await Small("/launcher/news.json",2*1024*1024,ct),Data.Json)??new();}catch(Exception)when(!ct.IsCancellationRequested){return Data.Read<List<NewsItem>>(Data.Asset("news.json"));}}
 /// <summary>
 /// Bundled images come first, then the per-user cache, then the server. Any failure other than
