@@ -18,7 +18,7 @@ public sealed record CacheStamp(long Size, long ModifiedTicks, string Sha256);
 
 public sealed class ResourceCache(Transport transport, Func<string,CancellationToken,Task<Package>>? baselineLoader = null)
 {
-    public static Transport CreateTransport() => new("http://203.0.113.10:8090", Path.Combine(Data.Home,"cache-metadata"),"/cache/","cache-publisher.pem",false);
+    public static Transport CreateTransport() => new(Data.Origin, Path.Combine(Data.Home,"cache-metadata"),"/cache/","cache-publisher.pem",false);
 
     public static CacheLocation Resolve(string client, string installRoot)
     {
@@ -283,19 +283,19 @@ public sealed class ResourceCache(Transport transport, Func<string,CancellationT
                 var element=doc.RootElement;if(element.ValueKind==JsonValueKind.Array&&element.GetArrayLength()>0)element=element[0];
                 if(element.ValueKind==JsonValueKind.Object)
                     foreach(var p in element.EnumerateObject())
-                        if(Regex.IsMatch(p.Name,@"^assets/lot_images/vehicle_[0-9]+\.jpg$")&&p.Value.TryGetInt64(out var ticks))
-                            entries[p.Name]=ticks;
+                        if(Regex.IsMatch(p.Name,@"^assets/lot_images/vehicle_[0-9]+\.jpg$")&&p.Value.TryGetInt64(out var expiry))
+                            entries[p.Name]=expiry;
             }
             catch(JsonException){}
         }
         // Each present image's entry is set to now plus seven days, in Unix seconds.
-        var ticks2=DateTimeOffset.UtcNow.ToUnixTimeSeconds()+7*24*3600;
+        var expires=DateTimeOffset.UtcNow.ToUnixTimeSeconds()+7*24*3600;
         const string prefix="auction/";
         foreach(var f in files)
         {
             // The "auction/" prefix is removed so keys match the "assets/lot_images/..." form used
             // in the index.
-            if(File.Exists(Data.Within(root,f.Path)))entries[f.Path[prefix.Length..]]=ticks2;
+            if(File.Exists(Data.Within(root,f.Path)))entries[f.Path[prefix.Length..]]=expires;
         }
         Data.Save(cachePath,entries);
     }
