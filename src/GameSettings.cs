@@ -112,11 +112,11 @@ public static class GameSettings
         // The result is unused; Read runs only so that a source file that is not a readable
         // mainconfig document throws before anything in the target is touched.
         Read(source);
-        string identityBackup = Path.Combine(target, "settings-backups", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..8]);
+        string backup = Path.Combine(target, "settings-backups", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..8]);
         // The target's current settings are preserved into a separate backup folder first, so the
         // import below can overwrite them.
-        ClientConfiguration.Preserve(target, identityBackup, true);
+        ClientConfiguration.Preserve(target, backup, true);
         ClientConfiguration.Preserve(source, target, true);
-        return identityBackup;
+        return backup;
     }
 }
