@@ -11,7 +11,7 @@ public static class ClientPaths
 {
     public static bool Compatible(string root) => Path.GetFullPath(root).All(c => c < 128);
 
-    // Use one private, Latin-only house per Windows user.
+    // Use one private, Latin-only folder per Windows user.
     public static bool Prepare(Preferences prefs, string preferencesFile)
     {
         if (Compatible(prefs.InstallRoot)) return false;

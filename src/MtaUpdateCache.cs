@@ -76,7 +76,7 @@ public static class MtaUpdateCache
     // without depending on whether a game is actually running.
     internal static UpdateCacheCleanup Clean(string versionRoot, Func<bool> gameRunning)
     {
-        // A live game must never lose the file which it aliases.
+        // Nothing is removed while the game runs, since it may still use these files.
         if (gameRunning()) return new(true, 0, 0, 0, false);
         versionRoot = Path.GetFullPath(versionRoot);
         int files = 0; int failed = 0; int links = 0; bool stopped = false; bool deferred = false;
@@ -124,13 +124,13 @@ public static class MtaUpdateCache
                 if (attributes.HasFlag(FileAttributes.ReparsePoint)) { links++; return; }
                 if (attributes.HasFlag(FileAttributes.Directory))
                 {
-                    // Files are dependencies and must disappear before their own folder.
+                    // A folder's contents go before the folder itself.
                     foreach (var child in Directory.EnumerateFileSystemEntries(path))
                     {
                         if (Stop()) return;
                         Clear(relative + "/" + Path.GetFileName(child));
                     }
-                    // Remove only directories emptied by this tree, never own <version>.
+                    // Only emptied subfolders are removed, never upcache or temp themselves.
                     if (relative.Contains('/') && !Directory.EnumerateFileSystemEntries(path).Any())
                         Directory.Delete(path);
                 }
@@ -147,7 +147,7 @@ public static class MtaUpdateCache
             { failed++; }
         }
 
-        // Exact audit subset: ordinary _Update_Cache and ordinary temp files.
+        // Only the update cache (upcache) and the temp folder are cleared.
         foreach (var relative in new[] { "upcache", "temp" }) Clear(relative);
         // Example: 12 files removed, 1 locked, 0 links, finished in time gives (false, 12, 1, 0,
         // false).
